@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using Talmerel.Xor.Common;
-using TypeLib.Talmerel.Materials;
 
 namespace XView
 {

@@ -10,13 +10,9 @@ using TypeLib.EnumTypes.Talmerel;
 using TypeLib.Helper;
 using TypeLib.Talmerel;
 using TypeLib.Talmerel.Maintance;
-using TypeLib.Talmerel.Maintance.WindowEvent;
 using XView.MVVM;
-using XView.Utils;
 using Talmerel.OpenglLibrary;
 using Talmerel.Xor;
-using Talmerel.XView;
-using Talmerel.XView.IPC;
 #endregion
 
 namespace XView
@@ -105,8 +101,8 @@ namespace XView
 
         private bool CreatePipeline()
         {
-            _pipeline = _variables.Engine.CreatePipeline(PipelineName);
-            PtrHelper.GetInterfaceFromPtr<IPipeline>(_pipelinePtr);
+            _pipelinePtr = _variables.Engine.CreatePipeline(PipelineName);
+            _pipeline = PtrHelper.GetInterfaceFromPtr<IPipeline>(_pipelinePtr);
             if (_pipeline == null)
             {
                 return false;

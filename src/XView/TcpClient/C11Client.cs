@@ -4,10 +4,8 @@ using System.Net.Sockets;
 using System.Threading;
 using Telbedor.Common;
 using TcpExchange.Core;
-using TypeLib.Talmerel.Common;
 using Talmerel.Tools;
 using Talmerel.Maintance;
-using Talmerel.Win32;
 using Talmerel.Xor.Common;
 using XView.MVVM;
 

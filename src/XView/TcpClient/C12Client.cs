@@ -9,13 +9,9 @@ using Telbedor.Common;
 using TcpExchange.Core;
 using Talmerel.Maintance;
 using Talmerel.Tools;
-using Talmerel.Win32;
-using TypeLib.Talmerel.Cad;
-using TypeLib.Talmerel.Common;
 using TypeLib.Talmerel.Items;
 using Point = System.Windows.Point;
 using Talmerel.Xor.Common;
-using TypeLib.Talmerel.Cad.Sector;
 using XView.MVVM;
 using Matrix4x4 = TypeLib.Talmerel.Items.Matrix4x4;
 

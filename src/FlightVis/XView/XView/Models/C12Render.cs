@@ -1,4 +1,4 @@
-using Aurus.Common;
+using Telbedor.Common;
 using System;
 using Talmerel.Xor.Common;
 using TypeLib.Talmerel.Items;
@@ -9,7 +9,7 @@ using Talmerel.OpenglLibrary;
 using Talmerel.Xor;
 using System.Net;
 using Talmerel.Tools;
-using XViewRender = XView.MVVM.XViewRender;
+using XViewRender = XView.XViewRender;
 using System.Collections.Generic;
 using TypeLib.Talmerel;
 using System.Diagnostics;
