@@ -97,6 +97,7 @@ namespace XView
             _mvMtrxPtr = Marshal.AllocHGlobal(TalmerelManager.Size_Mat4x4d);
             _prjMtrxPtr = Marshal.AllocHGlobal(TalmerelManager.Size_Mat4x4d);
             _madConverter = new MadConverter();
+            C12Client.OnC12Recieved += OnC12Recieved;
         }
 
         public bool Initialize(GlobalVariables variables)
@@ -155,7 +156,17 @@ namespace XView
                 return false;
 
             lastC11 = c11;
-            return _c11Client.SendAsync(c11.ToByteArray());
+            ViewModel.Instance.C11WaitAnswer = true;
+            if (_c11Client.SendAsync(c11.ToByteArray()))
+                return true;
+            ViewModel.Instance.C11WaitAnswer = false;
+            return false;
+        }
+
+        private void OnC12Recieved(C12RecievedEventArgs args)
+        {
+            ProcessData();
+            ViewModel.Instance.C11WaitAnswer = false;
         }
 
         private void OnChannelPreDraw(uint id)
