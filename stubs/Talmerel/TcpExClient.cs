@@ -45,8 +45,9 @@ namespace TcpExchange.Core
             Socket = new Socket(_endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             var e = new SocketAsyncEventArgs { RemoteEndPoint = _endpoint };
             e.Completed += OnAsyncCompleted;
+            // Handled off the caller's thread, which may be the window's: a failed connect's handler may wait.
             if (!Socket.ConnectAsync(e))
-                ProcessConnect(e);
+                ThreadPool.QueueUserWorkItem(_ => ProcessConnect(e));
             return true;
         }
 
