@@ -80,8 +80,9 @@ namespace XView.Tests
         }
 
         // ЭПР as the test reckons it: the returns, phased by the path to each triangle's centre, summed.
-        private static double ExpectedRcs(C12Header h, Vector3d[] v, Triangle[] t)
+        private static double ExpectedRcs((C12Header h, Vector3d[] v, Triangle[] t) a)
         {
+            var (h, v, t) = a;
             double re = 0, im = 0;
             foreach (var tr in t)
             {
@@ -131,15 +132,21 @@ namespace XView.Tests
         private static double Logged(string log, string pattern) =>
             double.Parse(Regex.Match(log, pattern + @" (\S+)\. ").Groups[1].Value, CultureInfo.CurrentCulture);
 
+        // The logged ЭПР in m², checked against the test's own.
+        private static double LoggedRcs(string log, (C12Header, Vector3d[], Triangle[]) answer)
+        {
+            double rcs = Logged(log, "ЭПР в м2:"), expected = ExpectedRcs(answer);
+            Assert.Equal(expected, rcs, 1e-9 * expected);
+            return rcs;
+        }
+
         private (double rcs, double average) Exchange(double x, double re, double im)
         {
             var c11 = Request(x);
             SendC11(c11);
             var answer = Answer(c11, re, im);
             string log = Reply("C12 Readed", answer.Item1.ToByteArray(), Bytes(answer));
-            double rcs = Logged(log, "ЭПР в м2:");
-            Assert.Equal(ExpectedRcs(answer.Item1, answer.Item2, answer.Item3), rcs, 1e-9 * rcs);
-            return (rcs, Logged(log, "Average RCS from all C12:"));
+            return (LoggedRcs(log, answer), Logged(log, "Average RCS from all C12:"));
         }
 
         [Fact]
@@ -150,9 +157,7 @@ namespace XView.Tests
             Assert.True(ViewModel.Instance.C11WaitAnswer);
 
             var answer = Answer(c11, 2.0, 0.5);
-            string log = Reply("C12 Readed", answer.Item1.ToByteArray(), Bytes(answer));
-            double expected = ExpectedRcs(answer.Item1, answer.Item2, answer.Item3);
-            Assert.Equal(expected, Logged(log, "ЭПР в м2:"), 1e-9 * expected);
+            LoggedRcs(Reply("C12 Readed", answer.Item1.ToByteArray(), Bytes(answer)), answer);
             Assert.False(ViewModel.Instance.C11WaitAnswer);
         }
 
@@ -166,9 +171,7 @@ namespace XView.Tests
             var parts = new List<byte[]> { answer.Item1.ToByteArray() };
             for (int i = 0; i < data.Length; i += 50)
                 parts.Add(data.Skip(i).Take(50).ToArray());
-            string log = Reply("C12 Readed", parts.ToArray());
-            double expected = ExpectedRcs(answer.Item1, answer.Item2, answer.Item3);
-            Assert.Equal(expected, Logged(log, "ЭПР в м2:"), 1e-9 * expected);
+            LoggedRcs(Reply("C12 Readed", parts.ToArray()), answer);
         }
 
         [Fact]
