@@ -162,24 +162,27 @@ namespace XView.Tests
         }
 
         [Fact]
-        public void AnswerInPieces_GivesTheSameRcs()
+        public void AnswerInPieces_HeaderToo_GivesTheSameRcs()
         {
             var c11 = Request(6381137);
             SendC11(c11);
             var answer = Answer(c11, 1.5, -0.3);
             byte[] data = Bytes(answer);
-            var parts = new List<byte[]> { answer.Item1.ToByteArray() };
+            byte[] header = answer.Item1.ToByteArray();
+            var parts = new List<byte[]> { header[..20], header[20..] };
             for (int i = 0; i < data.Length; i += 50)
                 parts.Add(data.Skip(i).Take(50).ToArray());
             LoggedRcs(Reply("C12 Readed", parts.ToArray()), answer);
         }
 
         [Fact]
-        public void EmptyAnswer_IsLoggedAndEndsTheWait()
+        public void EmptyAnswerInPieces_IsLoggedAndEndsTheWait_AndTheNextIsReadWhole()
         {
             SendC11(Request(6381137));
             Assert.True(ViewModel.Instance.C11WaitAnswer);
-            Reply("Empty C12 packet recieved", new C12Header { M = 4, N = 0 }.ToByteArray());
+            byte[] header = new C12Header { M = 4, N = 0 }.ToByteArray();
+            Reply("Empty C12 packet recieved", header[..20], header[20..]);
+            Exchange(6381137, 2.0, 0.5);
         }
 
         [Fact]
@@ -223,6 +226,33 @@ namespace XView.Tests
             Assert.Contains("==== Triangles information ====", readable);
             Assert.Equal(2, Regex.Matches(readable, "Fabric").Count);
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void ConnectionDroppedMidAnswer_NextConnectionsAnswerIsReadWhole()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new C12Client(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            client.ConnectAsync();
+            var answer = Answer(Request(6381137), 2.0, 0.5);
+            byte[] header = answer.Item1.ToByteArray(), data = Bytes(answer);
+            using (var peer = XorServerFixture.Accept(listener))
+            {
+                peer.Send(header);
+                peer.Send(data[..100]);
+                Thread.Sleep(100);
+            }
+            using (var peer = XorServerFixture.Accept(listener))
+            {
+                peer.Send(header);
+                peer.Send(data);
+                Assert.True(SpinWait.SpinUntil(() => client.Dequeue() != null, 5000));
+                Assert.Equal(answer.Item2, client.Dequeue().Value.V);
+                Assert.Equal(answer.Item3, client.Dequeue().Value.T);
+            }
+            client.DisconnectAndStop();
+            listener.Stop();
         }
 
         [Fact]

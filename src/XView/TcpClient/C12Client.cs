@@ -65,6 +65,8 @@ namespace XView
 
         protected override void OnDisconnected()
         {
+            State = C12RecieveState.GetHeader;
+            CurrentDataSize = 0;
             Thread.Sleep(1000);
             if (!_stop)
                 ConnectAsync();
@@ -95,7 +97,7 @@ namespace XView
                 {
                     _receiving = true;
                     RequestedDataSize = 0;
-                    if (State == C12RecieveState.GetHeader)
+                    if (State == C12RecieveState.GetHeader && CurrentDataSize == 0)
                     {
                         CurrentDataSize = DEFS.Size_C12Header;
                         ExpectedDataSize = DEFS.Size_C12Header;
@@ -137,6 +139,7 @@ namespace XView
             {
                 if (size == CurrentDataSize)
                 {
+                    CurrentDataSize = 0;
                     CastData();
                     DataOffset = 0;
                 }
