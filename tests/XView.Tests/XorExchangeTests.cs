@@ -175,6 +175,17 @@ namespace XView.Tests
             LoggedRcs(Reply("C12 Readed", parts.ToArray()), answer);
         }
 
+        // A C12 whose header counts more triangles than it holds.
+        [Fact]
+        public void C12WithFewerTrianglesThanItsHeader_GivesTheRcsOfThoseItHolds()
+        {
+            Exchange(6381137, 2.0, 0.5);
+            var answer = Answer(Request(6381137), 1.5, -0.3);
+            int from = WpfLog.Instance.Message.Length;
+            C12Render.Instance.SetC12(new C12 { Header = answer.Item1 with { N = 3 }, V = answer.Item2, T = answer.Item3 });
+            LoggedRcs(WpfLog.Instance.Message.Substring(from), answer);
+        }
+
         [Fact]
         public void EmptyAnswerInPieces_IsLoggedAndEndsTheWait_AndTheNextIsReadWhole()
         {

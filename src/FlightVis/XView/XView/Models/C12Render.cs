@@ -274,8 +274,8 @@ namespace XView
 
             try
             {
-                Array.Copy(c12.V, _vertices, c12.Header.M);
-                Array.Copy(c12.T, _triangles, c12.Header.N);
+                Array.Copy(c12.V, _vertices, vertCount);
+                Array.Copy(c12.T, _triangles, triCount);
             }
             catch
             {
