@@ -23,7 +23,7 @@ namespace XView
             set
             {
                 _c11Data.Vect_Sost.X = value;
-                OnPropertyChnaged("X");
+                OnPropertyChanged("X");
             }
         }
 
@@ -33,7 +33,7 @@ namespace XView
             set
             {
                 _c11Data.Vect_Sost.Y = value;
-                OnPropertyChnaged("Y");
+                OnPropertyChanged("Y");
             }
         }
 
@@ -43,7 +43,7 @@ namespace XView
             set
             {
                 _c11Data.Vect_Sost.Z = value;
-                OnPropertyChnaged("Z");
+                OnPropertyChanged("Z");
             }
         }
 
@@ -53,7 +53,7 @@ namespace XView
             set
             {
                 _c11Data.X_cu = value;
-                OnPropertyChnaged("X_cu");
+                OnPropertyChanged("X_cu");
             }
         }
 
@@ -63,7 +63,7 @@ namespace XView
             set
             {
                 _c11Data.Y_cu = value;
-                OnPropertyChnaged("Y_cu");
+                OnPropertyChanged("Y_cu");
             }
         }
 
@@ -73,7 +73,7 @@ namespace XView
             set
             {
                 _c11Data.Z_cu = value;
-                OnPropertyChnaged("Z_cu");
+                OnPropertyChanged("Z_cu");
             }
         }
 
@@ -83,7 +83,7 @@ namespace XView
             set
             {
                 _c11Data.phi_tp = value;
-                OnPropertyChnaged("phi_tp");
+                OnPropertyChanged("phi_tp");
             }
         }
 
@@ -93,7 +93,7 @@ namespace XView
             set
             {
                 _c11Data.lamda_tp = value;
-                OnPropertyChnaged("lamda_tp");
+                OnPropertyChanged("lamda_tp");
             }
         }
 
@@ -103,7 +103,7 @@ namespace XView
             set
             {
                 _c11Data.phi_to = value;
-                OnPropertyChnaged("phi_to");
+                OnPropertyChanged("phi_to");
             }
         }
 
@@ -113,7 +113,7 @@ namespace XView
             set
             {
                 _c11Data.lamda_to = value;
-                OnPropertyChnaged("lamda_to");
+                OnPropertyChanged("lamda_to");
             }
         }
 
@@ -123,7 +123,7 @@ namespace XView
             set
             {
                 _c11Data.DNA.Alfa = value;
-                OnPropertyChnaged("Alfa");
+                OnPropertyChanged("Alfa");
             }
         }
 
@@ -133,7 +133,7 @@ namespace XView
             set
             {
                 _c11Data.DNA.Betta = value;
-                OnPropertyChnaged("Betta");
+                OnPropertyChanged("Betta");
             }
         }
 
@@ -143,12 +143,12 @@ namespace XView
             set
             {
                 _c11Data.lDetailTer = value;
-                OnPropertyChnaged("lDetailTer");
+                OnPropertyChanged("lDetailTer");
             }
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
-        private void OnPropertyChnaged(string name)
+        private void OnPropertyChanged(string name)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }

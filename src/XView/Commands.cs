@@ -25,7 +25,7 @@ namespace XView
         public static readonly RoutedUICommand OpenIni      = new RoutedUICommand("OpenIni", "OpenIni", typeof(Commands), new InputGestureCollection{
             new KeyGesture(Key.F2, ModifierKeys.Control)
         });
-        public static readonly RoutedUICommand OpenС12      = new RoutedUICommand("OpenС12", "OpenС12", typeof(Commands), new InputGestureCollection{
+        public static readonly RoutedUICommand OpenC12      = new RoutedUICommand("OpenС12", "OpenС12", typeof(Commands), new InputGestureCollection{
             new KeyGesture(Key.F3, ModifierKeys.Control)
         });
         public static readonly RoutedUICommand LoadTile     = new RoutedUICommand("LoadTile", "LoadTile", typeof(Commands), new InputGestureCollection{

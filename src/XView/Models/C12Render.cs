@@ -303,7 +303,7 @@ namespace XView
             // C12 Saving
             if (ViewModel.Instance.WriteC12)
             {
-                WhiteC12File(c12);
+                WriteC12File(c12);
             }
         }
 
@@ -396,7 +396,7 @@ namespace XView
             return 0;
         }
 
-        private void WhiteC12File(C12 c12)
+        private void WriteC12File(C12 c12)
         {
             StreamWriter vertices_file = new StreamWriter("С12_XView_Vertices.txt");
             StreamWriter C12File_faces = new StreamWriter("С12_XView_Triangles.txt");
@@ -493,9 +493,9 @@ namespace XView
                     && _triangles[_index].n3 < _vertices.Length && _triangles[_index].n3 >= 0)
                 {
                     _xtt = (XorTriangleType)_triangles[_index].BitMask;
-                    _visibility = (XorVisibilityType)(GetParam1(_xtt, XorTriangleType.Visible) | GetParam1(_xtt, XorTriangleType.Visible72));
+                    _visibility = (XorVisibilityType)(GetParamBits(_xtt, XorTriangleType.Visible) | GetParamBits(_xtt, XorTriangleType.Visible72));
                     _disabled = GetParam(_xtt, XorTriangleType.Disable);
-                    _scater = (XorScatterType)(GetParam1(_xtt, XorTriangleType.ScatDiffuse) | GetParam1(_xtt, XorTriangleType.ScatSpecular));
+                    _scater = (XorScatterType)(GetParamBits(_xtt, XorTriangleType.ScatDiffuse) | GetParamBits(_xtt, XorTriangleType.ScatSpecular));
                     _zonefar = GetParam(_xtt, XorTriangleType.ZoneFar);
                     _dynamic = GetParam(_xtt, XorTriangleType.Dynamic);
                     if (_disabled)
@@ -656,7 +656,7 @@ namespace XView
         {
             return (current & param) == param;
         }
-        private XorTriangleType GetParam1(XorTriangleType current, XorTriangleType param)
+        private XorTriangleType GetParamBits(XorTriangleType current, XorTriangleType param)
         {
             return (current & param);
         }

@@ -51,12 +51,12 @@ namespace Talmerel.Xor
         #endregion
 
         // Передача с11
-        public void SetC11External(C11 с11)
+        public void SetC11External(C11 c11)
         {
-            _phi_tp = с11.phi_tp;
-            _lamda_tp = с11.lamda_tp;
-            _phi_to = с11.phi_to;
-            _lamda_to = с11.lamda_to;
+            _phi_tp = c11.phi_tp;
+            _lamda_tp = c11.lamda_tp;
+            _phi_to = c11.phi_to;
+            _lamda_to = c11.lamda_to;
 
             phiglam2DP(_phi_tp, _lamda_tp, _phi_to, _lamda_to, out _currDistance, out _currBearing);
         }
