@@ -326,8 +326,7 @@ namespace XView
             RCS.x = 0;
             RCS.y = 0;
 
-            double R = 5000;
-            R = Vector3d.Distance(c12.Header.Obs.EcefST, c12.Header.Obs.EcefTp);
+            double R = Vector3d.Distance(c12.Header.Obs.EcefST, c12.Header.Obs.EcefTp);
 
             foreach (var t in _triangles)
             {
@@ -540,19 +539,15 @@ namespace XView
 
         private void DrawTriangle()
         {
-            double offX, offY, offZ;
-
-            offX = 0; offY = 0; offZ = 0;
-
-            Gl.glVertex3d(_vertices[_triangles[_index].n1].X - offX,
-                    _vertices[_triangles[_index].n1].Y - offY,
-                    _vertices[_triangles[_index].n1].Z - offZ);
-            Gl.glVertex3d(_vertices[_triangles[_index].n2].X - offX,
-                 _vertices[_triangles[_index].n2].Y - offY,
-                  _vertices[_triangles[_index].n2].Z - offZ);
-            Gl.glVertex3d(_vertices[_triangles[_index].n3].X - offX,
-                _vertices[_triangles[_index].n3].Y - offY,
-                _vertices[_triangles[_index].n3].Z - offZ);
+            Gl.glVertex3d(_vertices[_triangles[_index].n1].X,
+                    _vertices[_triangles[_index].n1].Y,
+                    _vertices[_triangles[_index].n1].Z);
+            Gl.glVertex3d(_vertices[_triangles[_index].n2].X,
+                 _vertices[_triangles[_index].n2].Y,
+                  _vertices[_triangles[_index].n2].Z);
+            Gl.glVertex3d(_vertices[_triangles[_index].n3].X,
+                _vertices[_triangles[_index].n3].Y,
+                _vertices[_triangles[_index].n3].Z);
         }
 
         private void GetIndices()

@@ -132,8 +132,8 @@ namespace XView
             if (!IsConnected)
                 return false;
 
-            long size = e.BytesTransferred;
-            recievedDataSize = (int)size;
+            int size = e.BytesTransferred;
+            recievedDataSize = size;
 
             if (size > 0)
             {
@@ -144,7 +144,7 @@ namespace XView
                     DataOffset = 0;
                 }
                 else
-                    CurrentDataSize -= (int)size;
+                    CurrentDataSize -= size;
             }
             _receiving = false;
 
@@ -170,9 +170,7 @@ namespace XView
         {
             if (State == C12RecieveState.GetHeader)
             {
-                byte[] headerRaw = new byte[DEFS.Size_C12Header];
-                Array.Copy(_receiveBuffer.Data, headerRaw, DEFS.Size_C12Header);
-                _c12Header = headerRaw.ToStruct<C12Header>(DEFS.Size_C12Header, 0);
+                _c12Header = _receiveBuffer.Data.ToStruct<C12Header>(DEFS.Size_C12Header, 0);
                 if (_c12Header.M == 0 || _c12Header.N == 0)
                 {
                     Singleton<WpfLog>.Instance.Info("Empty C12 packet recieved");
