@@ -452,8 +452,8 @@ namespace XView
                 {
                     if (!ViewModel.Instance.WriteC12)
                         break;
-                    double dd = 10 * Math.Log10(4 * Math.PI * (t.RCS_Re * t.RCS_Re + t.RCS_Im * t.RCS_Im));
-                    sb1.AppendLine($"\n#{j.ToString("F9", CultureInfo.InvariantCulture).PadRight(9)}    Fabric    {t.Fabric.ToString("F9", CultureInfo.InvariantCulture).PadLeft(3)}    ЭПР    {dd.ToString("F9", CultureInfo.InvariantCulture).PadLeft(9)}    ЭПР_Re    {t.RCS_Re.ToString("F9", CultureInfo.InvariantCulture).PadLeft(9)}   ЭПР_Im    {t.RCS_Im.ToString("F9", CultureInfo.InvariantCulture).PadLeft(9)}");
+                    double RCS_dB = 10 * Math.Log10(4 * Math.PI * (t.RCS_Re * t.RCS_Re + t.RCS_Im * t.RCS_Im));
+                    sb1.AppendLine($"\n#{j.ToString("F9", CultureInfo.InvariantCulture).PadRight(9)}    Fabric    {t.Fabric.ToString("F9", CultureInfo.InvariantCulture).PadLeft(3)}    ЭПР    {RCS_dB.ToString("F9", CultureInfo.InvariantCulture).PadLeft(9)}    ЭПР_Re    {t.RCS_Re.ToString("F9", CultureInfo.InvariantCulture).PadLeft(9)}   ЭПР_Im    {t.RCS_Im.ToString("F9", CultureInfo.InvariantCulture).PadLeft(9)}");
                     if (HasValidIndices(t))
                     {
                         sb1.AppendLine($"V1    {_vertices[t.n1].ToString("F9")}");

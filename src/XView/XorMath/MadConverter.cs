@@ -247,7 +247,7 @@ namespace Talmerel.Xor
 
             // курс по ортодромии
             double cosphi;
-            double Approximate = (Y_st * Z_t - Z_st * Y_t) * Y_st - (-X_st * Z_t + X_t * Z_st) * X_st;
+            double chisl = (Y_st * Z_t - Z_st * Y_t) * Y_st - (-X_st * Z_t + X_t * Z_st) * X_st;
 
             double znam = Math.Sqrt(
                               (Y_st * Z_t - Z_st * Y_t) * (Y_st * Z_t - Z_st * Y_t) +
@@ -255,10 +255,10 @@ namespace Talmerel.Xor
                               (X_st * Y_t - X_t * Y_st) * (X_st * Y_t - X_t * Y_st)) * Math.Sqrt(Y_st * Y_st + X_st * X_st);
 
             if (znam == 0) cosphi = 0;
-            else if (Math.Abs(Approximate / znam) >= 1) cosphi = Math.Acos(sign(Approximate / znam));
+            else if (Math.Abs(chisl / znam) >= 1) cosphi = Math.Acos(sign(chisl / znam));
             else if ((lam - lam_st) >= 0 && (lam - lam_st) < Math.PI || (lam - lam_st) < -Math.PI)
-                cosphi = Math.Acos(Approximate / znam);
-            else cosphi = 2 * Math.PI - Math.Acos(Approximate / znam);
+                cosphi = Math.Acos(chisl / znam);
+            else cosphi = 2 * Math.PI - Math.Acos(chisl / znam);
 
             double p_c = cosphi;
             p = p_c;
